@@ -150,11 +150,10 @@ namespace wfCopyLeadAddress
                     {
                         // The target Id is used as the account id; it must already be set on the
                         // Target for the link to point at the new account.
-                        EntityReference Account_Acount_Address_Guid = new EntityReference("account", (Guid)accountObject.Id);
-                        CrmAccountAddressList["new_account_new_accountaddressid"] = Account_Acount_Address_Guid;
+                        CrmAccountAddressList["new_account_new_accountaddressid"] = new EntityReference("account", accountObject.Id);
                         // Each named address becomes its own record, so an address that appears
                         // twice is copied twice.
-                        Guid NewAcountAddressGuid = service.Create(CrmAccountAddressList);
+                        service.Create(CrmAccountAddressList);
                     }
                 }//end of foreach
             }//end of if statment
