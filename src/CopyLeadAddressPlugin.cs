@@ -96,49 +96,49 @@ namespace wfCopyLeadAddress
 
                 foreach (Entity LeadAddress in leadEntities.Entities)
                 {
-                    Entity CrmAccountAddressList = new Entity("new_accountaddress");
-                    foreach (KeyValuePair<String, Object> attributeToFind in LeadAddress.Attributes)
+                    Entity accountAddress = new Entity("new_accountaddress");
+                    foreach (KeyValuePair<String, Object> attribute in LeadAddress.Attributes)
                     {
                         // Columns from the linked entity come back under the alias prefix, wrapped
                         // in AliasedValue; the lead's own leadid column is skipped.
-                        if (attributeToFind.Key.Contains("new_lead_new_contact"))
+                        if (attribute.Key.Contains("new_lead_new_contact"))
                         {
-                            AliasedValue av = (AliasedValue)attributeToFind.Value;
+                            AliasedValue av = (AliasedValue)attribute.Value;
 
                             // Each key is mapped to the same attribute name on new_accountaddress;
                             // columns that are null are not in the row, so they stay unset.
-                            if (attributeToFind.Key == "new_lead_new_contact.new_name")
+                            if (attribute.Key == "new_lead_new_contact.new_name")
                             {
                                 //Add the new_name into the entity that we will be adding to the Account
-                                CrmAccountAddressList["new_name"] = av.Value;//Name of the New CRM Address
+                                accountAddress["new_name"] = av.Value;//Name of the New CRM Address
                             }
-                            if (attributeToFind.Key == "new_lead_new_contact.new_address_line1")
+                            if (attribute.Key == "new_lead_new_contact.new_address_line1")
                             {
-                                CrmAccountAddressList["new_address_line1"] = av.Value;
+                                accountAddress["new_address_line1"] = av.Value;
                             }
-                            if (attributeToFind.Key == "new_lead_new_contact.new_address_line2")
+                            if (attribute.Key == "new_lead_new_contact.new_address_line2")
                             {
-                                CrmAccountAddressList["new_address_line2"] = av.Value;
+                                accountAddress["new_address_line2"] = av.Value;
                             }
-                            if (attributeToFind.Key == "new_lead_new_contact.new_address_city")
+                            if (attribute.Key == "new_lead_new_contact.new_address_city")
                             {
-                                CrmAccountAddressList["new_address_city"] = av.Value;
+                                accountAddress["new_address_city"] = av.Value;
                             }
-                            if (attributeToFind.Key == "new_lead_new_contact.new_address_stateorprovince")
+                            if (attribute.Key == "new_lead_new_contact.new_address_stateorprovince")
                             {
-                                CrmAccountAddressList["new_address_stateorprovince"] = av.Value;
+                                accountAddress["new_address_stateorprovince"] = av.Value;
                             }
-                            if (attributeToFind.Key == "new_lead_new_contact.new_address_country")
+                            if (attribute.Key == "new_lead_new_contact.new_address_country")
                             {
-                                CrmAccountAddressList["new_address_country"] = av.Value;
+                                accountAddress["new_address_country"] = av.Value;
                             }
-                            if (attributeToFind.Key == "new_lead_new_contact.new_address_phone")
+                            if (attribute.Key == "new_lead_new_contact.new_address_phone")
                             {
-                                CrmAccountAddressList["new_address_phone"] = av.Value;
+                                accountAddress["new_address_phone"] = av.Value;
                             }
-                            if (attributeToFind.Key == "new_lead_new_contact.new_address_postalcode")
+                            if (attribute.Key == "new_lead_new_contact.new_address_postalcode")
                             {
-                                CrmAccountAddressList["new_address_postalcode"] = av.Value;
+                                accountAddress["new_address_postalcode"] = av.Value;
                             }
                         }
                     }
@@ -146,14 +146,14 @@ namespace wfCopyLeadAddress
 
 
                     //Only process if the Address has a name.
-                    if (CrmAccountAddressList.Contains("new_name") && CrmAccountAddressList["new_name"] != null)
+                    if (accountAddress.Contains("new_name") && accountAddress["new_name"] != null)
                     {
                         // The target Id is used as the account id; it must already be set on the
                         // Target for the link to point at the new account.
-                        CrmAccountAddressList["new_account_new_accountaddressid"] = new EntityReference("account", accountObject.Id);
+                        accountAddress["new_account_new_accountaddressid"] = new EntityReference("account", accountObject.Id);
                         // Each named address becomes its own record, so an address that appears
                         // twice is copied twice.
-                        service.Create(CrmAccountAddressList);
+                        service.Create(accountAddress);
                     }
                 }//end of foreach
             }//end of if statment
